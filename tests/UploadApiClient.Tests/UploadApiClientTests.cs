@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -121,13 +122,13 @@ namespace Talmevel.UploadApiClient.Tests
             Assert.Equal("UploadNotFound", unknownUpload.Error.Code);
             Assert.NotNull(unknownUpload.Error.Message);
 
-            await using (var throttling = await StartListenerAsync(429))
+            await using (var throttling = await StartListenerAsync(429, "Too many requests"))
             {
                 var throttled = await NewClient(throttling.Urls.First()).UpdateUploadAsync(new UpdateUploadRequest(), Logger, default);
                 Assert.Equal("CouldNotProcessTryLater", throttled.Error.Code);
             }
 
-            await using (var answeringEmpty = await StartListenerAsync(200))
+            await using (var answeringEmpty = await StartListenerAsync(200, ""))
             {
                 await Assert.ThrowsAsync<UploadAPIClientException>(() => NewClient(answeringEmpty.Urls.First()).UpdateUploadAsync(new UpdateUploadRequest(), Logger, default));
             }
@@ -154,14 +155,14 @@ namespace Talmevel.UploadApiClient.Tests
             return path;
         }
 
-        /// <summary>Listener answering every request with the status code and an empty body</summary>
-        private static async Task<WebApplication> StartListenerAsync(int statusCode)
+        /// <summary>Listener answering every request with the status code and the body</summary>
+        private static async Task<WebApplication> StartListenerAsync(int statusCode, string body)
         {
             var listener = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
             listener.MapFallback(context =>
             {
                 context.Response.StatusCode = statusCode;
-                return Task.CompletedTask;
+                return context.Response.WriteAsync(body);
             });
             await listener.StartAsync();
             return listener;

@@ -120,7 +120,8 @@ namespace Talmevel.UploadApiStub
                     return Xml(new InitiateMultipartUploadResult { UploadId = multipartUploadId }, S3Namespace, StatusCodes.Status200OK);
                 }
 
-                if (!multipartUploads.TryGetValue(http.Query["uploadId"].ToString(), out var parts))
+                var uploadId = http.Query["uploadId"].ToString();
+                if (!multipartUploads.TryGetValue(uploadId, out var parts))
                 {
                     return S3Error(StatusCodes.Status404NotFound, "NoSuchUpload", "The specified upload does not exist.");
                 }
@@ -134,11 +135,12 @@ namespace Talmevel.UploadApiStub
                     return S3Error(StatusCodes.Status400BadRequest, "InvalidPart", "One or more of the specified parts could not be found.");
                 }
 
-                var content = new MemoryStream();
-                listedParts.ForEach(part => content.Write(parts[part.Number]));
-                await File.WriteAllBytesAsync(Path.Combine(storeFolder, key), content.ToArray());
-                multipartUploads.TryRemove(http.Query["uploadId"].ToString(), out _);
-                return Xml(new CompleteMultipartUploadResult { ETag = ETag(content.ToArray()) }, S3Namespace, StatusCodes.Status200OK);
+                var joined = new MemoryStream();
+                listedParts.ForEach(part => joined.Write(parts[part.Number]));
+                var content = joined.ToArray();
+                await File.WriteAllBytesAsync(Path.Combine(storeFolder, key), content);
+                multipartUploads.TryRemove(uploadId, out _);
+                return Xml(new CompleteMultipartUploadResult { ETag = ETag(content) }, S3Namespace, StatusCodes.Status200OK);
             });
             return app;
         }

@@ -40,7 +40,8 @@ namespace Talmevel.UploadApiClient.Tests
         [Fact]
         public async Task MultipartUploadStoresTheSource()
         {
-            var source = WriteSource(2 * PartSize + 1234);
+            var length = 2 * PartSize + 1234;
+            var source = WriteSource(length);
             var client = NewClient(rootUrl);
 
             var initiated = await client.InitiateUploadAsync(new InitiateUploadRequest { FileName = "source.bin" }, Logger, default);
@@ -51,7 +52,7 @@ namespace Talmevel.UploadApiClient.Tests
             foreach (var partUrl in signedUrls.UploadPartSignedUrls)
             {
                 var offset = (partUrl.Index - 1) * PartSize;
-                var part = await client.UploadPartToContentStoreAsync(partUrl, source, offset, Math.Min(PartSize, new FileInfo(source).Length - offset), 4096, Logger, default);
+                var part = await client.UploadPartToContentStoreAsync(partUrl, source, offset, Math.Min(PartSize, length - offset), 4096, Logger, default);
                 parts.Add(part.Result);
             }
 

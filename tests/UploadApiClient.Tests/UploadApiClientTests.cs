@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Talmevel.Data.Public.Models.UploadAPI;
@@ -48,6 +49,9 @@ namespace Talmevel.UploadApiClient.Tests
             var contentStoreUpload = await client.InitiateMultiPartUploadToContentStoreAsync(initiated.SignedUrls.Single(url => url.Action == "initiate-multipart-upload"), Logger, default);
             var updated = await client.UpdateUploadAsync(new UpdateUploadRequest { UploadId = initiated.UploadId, MultipartUploadId = contentStoreUpload.Result.UploadId }, Logger, default);
             var signedUrls = await client.GetSignedUrlAsync(new SignedUrlsRequest { UploadId = initiated.UploadId, PartCount = 3 }, Logger, default, false, true, false);
+            var partPastTheSourceEnd = client.UploadPartToContentStoreAsync(signedUrls.UploadPartSignedUrls.Last(), source, 2 * PartSize, PartSize, 4096, Logger, default);
+            var sourceEnded = await Assert.ThrowsAsync<HttpRequestException>(() => partPastTheSourceEnd.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.IsType<EndOfStreamException>(sourceEnded.InnerException);
             var parts = new List<UploadMultiPartUploadResult>();
             foreach (var partUrl in signedUrls.UploadPartSignedUrls)
             {

@@ -58,6 +58,10 @@ namespace Talmevel.UploadApiClient
                 do
                 {
                     var currentBytesRead = await InputStream.ReadAsync(contentBuffer, totalBytesReadInContentBuffer, currentBytesLeftToRead).ConfigureAwait(false);
+                    if (currentBytesRead == 0)
+                    {
+                        throw new System.IO.EndOfStreamException("Stream ended before the chunk's content length was read");
+                    }
 
                     totalBytesReadInContentBuffer += currentBytesRead;
                     currentBytesLeftToRead -= currentBytesRead;

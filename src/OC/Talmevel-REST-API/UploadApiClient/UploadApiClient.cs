@@ -39,7 +39,7 @@ namespace Talmevel.UploadApiClient
         private DateTime LastRefreshAuthTokenTime { get; set; } = DateTime.MinValue;
         private TimeSpan SuppressAuthTokenRefreshPeriod { get; }
 
-        public static HttpStatusCode FrontendThrottleCode = (HttpStatusCode)429;
+        public static HttpStatusCode FrontendThrottleCode = HttpStatusCode.TooManyRequests;
 
         /// <summary>
         /// Constructor for Upload API Client

@@ -121,7 +121,7 @@ namespace Talmevel.UploadApiClient
                 queryParamList.Add("abort");
             }
 
-            var includeQueryParamString = string.Join("&", queryParamList.Select<string, string>(include => "include=" + include));
+            var includeQueryParamString = string.Join("&", queryParamList.Select(include => "include=" + include));
             var uploadApiRelativePath = "Talmevel/api/upload/SignedUrls?" + includeQueryParamString;
             return await GetResponseFromUploadApiAsync<SignedUrlsRequest, SignedUrlsResponse>(uploadApiRelativePath, signedUrlsRequest, logger, cancellationToken).ConfigureAwait(false);
         }

@@ -48,11 +48,10 @@ namespace Talmevel.UploadApiClient
             byte[] contentBuffer = new byte[UploadBufferSize];
 
             int totalBytesLeftToWrite = (int)ContentLength;
-            var uploadBufferSize = this.UploadBufferSize;
 
             do
             {
-                var currentBytesLeftToRead = Math.Min(uploadBufferSize, totalBytesLeftToWrite);
+                var currentBytesLeftToRead = Math.Min(UploadBufferSize, totalBytesLeftToWrite);
                 var totalBytesReadInContentBuffer = 0;
 
                 do
